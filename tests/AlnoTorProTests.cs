@@ -32,7 +32,7 @@ namespace EldaRio.Tests
             String ini = Path.Combine(folder, "AlnoTorPro.ini");
             Assert.Equal(6002, AlnoTorPro.LoadTcpPort());
 
-            File.WriteAllText(ini, "[Other]\nServerPort=1\n[Communication]\nServerPort = 6100\n");
+            File.WriteAllText(ini, "[Communication]\nServerPort = 6100\n[Other]\nServerPort=1\n");
             Assert.Equal(6100, AlnoTorPro.LoadTcpPort());
 
             File.WriteAllText(ini, "[Communication]\nServerPort=port\n");
