@@ -42,7 +42,6 @@ namespace EldaRio.Example
 
             using (FileStream stream = File.Create(args[1]))
                 new BinaryFormatter().Serialize(stream, new Project { Samplers = NoiseMap.SamplersInMap, MapImage = NoiseMap.MapImage });
-            NoiseMap.Path = args[1];
             NoiseMap.NewNoiseMap();
 
             Project project;
