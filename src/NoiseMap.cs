@@ -102,6 +102,7 @@ namespace EldaRio.Model
 
         public static void SetBackgroundImage(string path)
         {
+            Image previous = _backgroundImage;
             try
             {
                 // An empty or unreadable path throws here; the catch clears the image and leaves
@@ -117,6 +118,10 @@ namespace EldaRio.Model
             // Raised on success and failure alike, so listeners must accept a null image.
             if (OnMapImageChange != null)
                 OnMapImageChange(_backgroundImage);
+
+            // The replaced image is released once listeners have the new one.
+            if (previous != null)
+                previous.Dispose();
         }
 
         public static void NewNoiseMap()
